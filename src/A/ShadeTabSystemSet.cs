@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using LanlaZa.ShadeMeasurement;
+
+namespace A
+{
+    /// <summary>
+    /// Always holds one entry per ShadeTabSystem value, in enum order.
+    /// </summary>
+    public class ShadeTabSystemSet
+    {
+        List<PYZ> _shadeTabSystems;
+
+        public ShadeTabSystemSet()
+        {
+            ShadeTabSystems = new List<PYZ>();
+
+            // Adding an enum value without a case here makes every construction throw, which
+            // includes every table load.
+            foreach (ShadeTabSystem shadeTabSystem in Enum.GetValues(typeof(ShadeTabSystem)))
+            {
+                switch (shadeTabSystem)
+                {
+                    case ShadeTabSystem.IvoclarVivadentAtoD:
+                        ShadeTabSystems.Add(new LYZ());
+                        break;
+                    case ShadeTabSystem.VitaClassical:
+                        ShadeTabSystems.Add(new VYZ());
+                        break;
+                    case ShadeTabSystem.VitaLinearguide3DMASTER:
+                        ShadeTabSystems.Add(new GYZ());
+                        break;
+                    case ShadeTabSystem.IvoclarVivadentIPS:
+                        ShadeTabSystems.Add(new TYZ());
+                        break;
+                    case ShadeTabSystem.IvoclarVivadentChromascop:
+                        ShadeTabSystems.Add(new RYZ());
+                        break;
+                    default:
+                        throw new NotImplementedException(shadeTabSystem + " not implemented");
+                }
+
+            }
+        }
+
+        public List<PYZ> ShadeTabSystems
+        {
+            get { return _shadeTabSystems; }
+            set { _shadeTabSystems = value; }
+        }
+    }
+}
