@@ -46,7 +46,7 @@ namespace A
                                     new XAttribute(ColorCalibrationVersionString, kvp.Key.ColorCalibrationVersion),
                                     new XAttribute(ModelColoringAlgorithmVersionString, kvp.Key.ModelColoringAlgorithmVersion),
                                     from shadeTabSystem in kvp.Value.ShadeTabSystems
-                                    select shadeTabSystem.LJ()
+                                    select shadeTabSystem.ToXml()
                             )
                     )
                 );
@@ -103,9 +103,9 @@ namespace A
             var value = new ShadeTabSystemSet();
             // Every supported system reads its part from the same element, so the element must
             // carry data for all of them.
-            foreach (PYZ shadeTabSystem in value.ShadeTabSystems)
+            foreach (ShadeTabDescription shadeTabSystem in value.ShadeTabSystems)
             {
-                shadeTabSystem.VJ(element);
+                shadeTabSystem.FromXml(element);
             }
 
             return new KeyValuePair<ShadeMapKey, ShadeTabSystemSet>(key, value);

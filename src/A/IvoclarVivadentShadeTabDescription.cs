@@ -1,6 +1,7 @@
 using LanlaZa.ShadeMeasurement;
 using System.Collections.Generic;
 using System.Diagnostics;
+using JYZ = LanlaZa.ShadeMeasurement.ShadeCalibrationSample;
 
 namespace A
 {

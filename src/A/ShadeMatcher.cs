@@ -5,6 +5,17 @@ using LanlaZa.Maths.LinearAlgebra;
 using LanlaZa.ShadeMeasurement;
 
 using LanlaZa;
+using COZ = LanlaZa.ShadeMeasurement.ShadeCalibration;
+using JYZ = LanlaZa.ShadeMeasurement.ShadeCalibrationSample;
+using ZYZ = LanlaZa.ShadeMeasurement.MasterShade;
+using AYZ = LanlaZa.ShadeMeasurement.Linefit;
+using IYZ = LanlaZa.ShadeMeasurement.ColorToShadeMaps;
+using UYZ = LanlaZa.ShadeMeasurement.ShadeUI;
+using PHZ = A.ColorToShadeMapsTable;
+using VHZ = A.ShadeMapKey;
+using LHZ = A.ShadeTabSystemSet;
+using PYZ = A.ShadeTabDescription;
+using GYZ = LanlaZa.ShadeMeasurement.MasterShadeTabSystem;
 
 namespace A
 {
@@ -23,7 +34,7 @@ namespace A
         private static Lazy<Dictionary<VHZ, LHZ>> ColorToShadeMaps = new Lazy<Dictionary<VHZ, LHZ>>(delegate()
         {
             PHZ builder = new PHZ();
-            builder.IJ();
+            builder.LoadFromResource();
             return builder.ColorToShadeMapsDictionary;
         });
         /// <summary>
@@ -108,7 +119,7 @@ namespace A
                         new ZYZ("5M3", new LanlaZa.Maths.LinearAlgebra.Vector3d(0.56517E2, 0.12952E2, 0.32176E2), LanlaZa.ShadeMeasurement.MasterLetter.M),
                     },
                     MasterLightnessFit = new AYZ(0.76577E2, -0.4367E1),
-                    TJ = new Dictionary<double, AYZ>
+                    ChromaLinefits = new Dictionary<double, AYZ>
 				    {
 					    { 0, new AYZ(0.772E1, 0.1049E1) },
 					    { 0.5, new AYZ(0.7885E1, 0.3375E1) },
@@ -198,7 +209,7 @@ namespace A
                         new ZYZ("5M3", new LanlaZa.Maths.LinearAlgebra.Vector3d(0.60182E2, 0.1006E2, 0.3316E2), LanlaZa.ShadeMeasurement.MasterLetter.M),
                     },
                     MasterLightnessFit = new AYZ(0.79866E2, -0.422E1),
-                    TJ = new Dictionary<double, AYZ>
+                    ChromaLinefits = new Dictionary<double, AYZ>
 				    {
 					    { 0, new AYZ(0.7348E1, 0.1286E1) },
 					    { 0.5, new AYZ(0.8019E1, 0.3482E1) },
@@ -288,7 +299,7 @@ namespace A
                         new ZYZ("5M3", new LanlaZa.Maths.LinearAlgebra.Vector3d(0.57852E2, 0.10584E2, 0.3016E2), LanlaZa.ShadeMeasurement.MasterLetter.M),
                     },
                     MasterLightnessFit = new AYZ(0.78434E2, -0.4394E1),
-                    TJ = new Dictionary<double, AYZ>
+                    ChromaLinefits = new Dictionary<double, AYZ>
 				    {
 					    { 0, new AYZ(0.7564E1, 0.1047E1) },
 					    { 0.5, new AYZ(0.7371E1, 0.3722E1) },
@@ -388,29 +399,29 @@ namespace A
                 List<PYZ> shadeTabSystems = ColorToShadeMaps.Value[new VHZ(scannerType, calibrationVersion, algorithmVersion)].ShadeTabSystems;
                 shadeMaps.VitaClassicShades = (shadeTabSystems.FirstOrDefault(delegate(PYZ system)
                 {
-                    return system.PJ == LanlaZa.ShadeMeasurement.ShadeTabSystem.VitaClassical;
+                    return system.TabSystem == LanlaZa.ShadeMeasurement.ShadeTabSystem.VitaClassical;
                 }) as PYZ).Shades.ToArray();
                 GYZ masterSystem = shadeTabSystems.FirstOrDefault(delegate(PYZ system)
                 {
-                    return system.PJ == LanlaZa.ShadeMeasurement.ShadeTabSystem.VitaLinearguide3DMASTER;
+                    return system.TabSystem == LanlaZa.ShadeMeasurement.ShadeTabSystem.VitaLinearguide3DMASTER;
                 }) as GYZ;
                 shadeMaps.MasterShades = masterSystem.Shades.Select(delegate(JYZ shade)
                 {
                     return new ZYZ(shade);
                 }).ToArray();
-                shadeMaps.TJ = masterSystem.ZJ;
+                shadeMaps.ChromaLinefits = masterSystem.MasterChromaFitMap;
                 shadeMaps.MasterLightnessFit = masterSystem.MasterLightnessFit;
                 shadeMaps.IvoclarVivadentIPS = (shadeTabSystems.FirstOrDefault(delegate(PYZ system)
                 {
-                    return system.PJ == LanlaZa.ShadeMeasurement.ShadeTabSystem.IvoclarVivadentIPS;
+                    return system.TabSystem == LanlaZa.ShadeMeasurement.ShadeTabSystem.IvoclarVivadentIPS;
                 }) as PYZ).Shades.ToArray();
                 shadeMaps.IvoclarVivadentChromascop = (shadeTabSystems.FirstOrDefault(delegate(PYZ system)
                 {
-                    return system.PJ == LanlaZa.ShadeMeasurement.ShadeTabSystem.IvoclarVivadentChromascop;
+                    return system.TabSystem == LanlaZa.ShadeMeasurement.ShadeTabSystem.IvoclarVivadentChromascop;
                 }) as PYZ).Shades.ToArray();
                 shadeMaps.IvoclarVivadentAtoD = (shadeTabSystems.FirstOrDefault(delegate(PYZ system)
                 {
-                    return system.PJ == LanlaZa.ShadeMeasurement.ShadeTabSystem.IvoclarVivadentAtoD;
+                    return system.TabSystem == LanlaZa.ShadeMeasurement.ShadeTabSystem.IvoclarVivadentAtoD;
                 }) as PYZ).Shades.ToArray();
                 return new IYZ(shadeMaps);
             }
@@ -438,16 +449,16 @@ namespace A
 
             ShadeCandidate bestCandidate = null;
             UYZ masterResult = null;
-            LanlaZa.Maths.LinearAlgebra.Vector3d measuredLab = RgbToLab(LanlaZa.Maths.LinearAlgebra.Vector3f.WJ(color));
+            LanlaZa.Maths.LinearAlgebra.Vector3d measuredLab = RgbToLab(color.ToVector3d());
             LanlaZa.Maths.LinearAlgebra.Vector3d measuredLch = LabToLch(measuredLab);
             if (shadeMaps.VitaClassicShades != null)
             {
-                bestCandidate = RankShades(LanlaZa.Maths.LinearAlgebra.Vector3f.WJ(color), shadeMaps.VitaClassicShades).First();
+                bestCandidate = RankShades(color.ToVector3d(), shadeMaps.VitaClassicShades).First();
             }
 
             if (shadeMaps.MasterShades != null)
             {
-                ShadeCandidate bestMasterCandidate = RankShades(LanlaZa.Maths.LinearAlgebra.Vector3f.WJ(color), shadeMaps.MasterShades).First();
+                ShadeCandidate bestMasterCandidate = RankShades(color.ToVector3d(), shadeMaps.MasterShades).First();
 
                 string masterName = Get3DMasterShadeName(bestMasterCandidate, measuredLch, shadeMaps);
                 // The reference check runs only when master shades exist, so a map without them
@@ -465,8 +476,8 @@ namespace A
                 if (masterName != null)
                 {
                     masterResult = new UYZ(masterName, 1, Vita3DMasterSystemName);
-                    masterResult.LJ = LabToRgb(measuredLab);
-                    masterResult.PJ = LabToRgb(shadeMaps.MasterShades.First(delegate(ZYZ shade)
+                    masterResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
+                    masterResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.MasterShades.First(delegate(ZYZ shade)
                     {
                         return shade.Name.Equals(masterName);
                     }).LabValue);
@@ -474,13 +485,13 @@ namespace A
                 else
                 {
                     masterResult = bestMasterCandidate.ToResult(Vita3DMasterSystemName);
-                    masterResult.LJ = LabToRgb(measuredLab);
-                    float confidence = masterResult.ZJ;
+                    masterResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
+                    float confidence = masterResult.Value;
                     if (!confidence.Equals(0f))
                     {
-                        masterResult.PJ = LabToRgb(shadeMaps.MasterShades.First(delegate(ZYZ shade)
+                        masterResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.MasterShades.First(delegate(ZYZ shade)
                         {
-                            return shade.Name.Equals(masterResult.AJ);
+                            return shade.Name.Equals(masterResult.ShadeTab);
                         }).LabValue);
                     }
                 }
@@ -489,14 +500,14 @@ namespace A
             // shadeSystem was asked for; IvoclarVivadentIPS must not be null here.
             if (shadeType == LanlaZa.ShadeMeasurement.ShadeType.StumpShade)
             {
-                UYZ stumpResult = RankShades(LanlaZa.Maths.LinearAlgebra.Vector3f.WJ(color), shadeMaps.IvoclarVivadentIPS).First().ToResult(IvoclarVivadentIpsSystemName);
-                stumpResult.LJ = LabToRgb(measuredLab);
-                float confidence = stumpResult.ZJ;
+                UYZ stumpResult = RankShades(color.ToVector3d(), shadeMaps.IvoclarVivadentIPS).First().ToResult(IvoclarVivadentIpsSystemName);
+                stumpResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
+                float confidence = stumpResult.Value;
                 if (!confidence.Equals(0f))
                 {
-                    stumpResult.PJ = LabToRgb(shadeMaps.IvoclarVivadentIPS.First(delegate(JYZ shade)
+                    stumpResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.IvoclarVivadentIPS.First(delegate(JYZ shade)
                     {
-                        return shade.Name.Equals(stumpResult.AJ);
+                        return shade.Name.Equals(stumpResult.ShadeTab);
                     }).LabValue);
                 }
 
@@ -515,14 +526,14 @@ namespace A
                 case IvoclarVivadentChromascopSystemName:
                     if (shadeMaps.IvoclarVivadentChromascop != null)
                     {
-                        UYZ chromascopResult = RankShades(LanlaZa.Maths.LinearAlgebra.Vector3f.WJ(color), shadeMaps.IvoclarVivadentChromascop).First().ToResult(IvoclarVivadentChromascopSystemName);
-                        chromascopResult.LJ = LabToRgb(measuredLab);
-                        float confidence = chromascopResult.ZJ;
+                        UYZ chromascopResult = RankShades(color.ToVector3d(), shadeMaps.IvoclarVivadentChromascop).First().ToResult(IvoclarVivadentChromascopSystemName);
+                        chromascopResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
+                        float confidence = chromascopResult.Value;
                         if (!confidence.Equals(0f))
                         {
-                            chromascopResult.PJ = LabToRgb(shadeMaps.IvoclarVivadentChromascop.First(delegate(JYZ shade)
+                            chromascopResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.IvoclarVivadentChromascop.First(delegate(JYZ shade)
                             {
-                                return shade.Name.Equals(chromascopResult.AJ);
+                                return shade.Name.Equals(chromascopResult.ShadeTab);
                             }).LabValue);
                         }
 
@@ -532,14 +543,14 @@ namespace A
                 case IvoclarVivadentAtoDSystemName:
                     if (shadeMaps.IvoclarVivadentAtoD != null)
                     {
-                        UYZ atoDResult = RankShades(LanlaZa.Maths.LinearAlgebra.Vector3f.WJ(color), shadeMaps.IvoclarVivadentAtoD).First().ToResult(IvoclarVivadentAtoDSystemName);
-                        atoDResult.LJ = LabToRgb(measuredLab);
-                        float confidence = atoDResult.ZJ;
+                        UYZ atoDResult = RankShades(color.ToVector3d(), shadeMaps.IvoclarVivadentAtoD).First().ToResult(IvoclarVivadentAtoDSystemName);
+                        atoDResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
+                        float confidence = atoDResult.Value;
                         if (!confidence.Equals(0f))
                         {
-                            atoDResult.PJ = LabToRgb(shadeMaps.IvoclarVivadentAtoD.First(delegate(JYZ shade)
+                            atoDResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.IvoclarVivadentAtoD.First(delegate(JYZ shade)
                             {
-                                return shade.Name.Equals(atoDResult.AJ);
+                                return shade.Name.Equals(atoDResult.ShadeTab);
                             }).LabValue);
                         }
 
@@ -552,20 +563,20 @@ namespace A
             if (bestCandidate != null)
             {
                 classicResult = bestCandidate.ToResult(VitaClassicalSystemName);
-                classicResult.LJ = LabToRgb(measuredLab);
-                float confidence = classicResult.ZJ;
+                classicResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
+                float confidence = classicResult.Value;
                 if (!confidence.Equals(0f))
                 {
-                    classicResult.PJ = LabToRgb(shadeMaps.VitaClassicShades.First(delegate(JYZ shade)
+                    classicResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.VitaClassicShades.First(delegate(JYZ shade)
                     {
-                        return shade.Name.Equals(classicResult.AJ);
+                        return shade.Name.Equals(classicResult.ShadeTab);
                     }).LabValue);
                 }
             }
 
             // The 0M tabs are lighter than any classic tab, so for them the master result replaces
             // the classic one, and the master result is then returned twice.
-            if ((masterResult != null) && ((masterResult.AJ == "0M1") || (masterResult.AJ == "0M2") || (masterResult.AJ == "0M3")))
+            if ((masterResult != null) && ((masterResult.ShadeTab == "0M1") || (masterResult.ShadeTab == "0M2") || (masterResult.ShadeTab == "0M3")))
             {
                 yield return masterResult;
             }
@@ -687,13 +698,13 @@ namespace A
         /// </summary>
         private static LanlaZa.Maths.LinearAlgebra.Vector3d ComputeWeightedDeviation(LanlaZa.Maths.LinearAlgebra.Vector3d measuredLch, List<LanlaZa.Maths.LinearAlgebra.Vector3d> referenceColors, List<double> weights)
         {
-            LanlaZa.Maths.LinearAlgebra.Vector3d deviation = LanlaZa.Maths.LinearAlgebra.Vector3d.AJ;
+            LanlaZa.Maths.LinearAlgebra.Vector3d deviation = LanlaZa.Maths.LinearAlgebra.Vector3d.Zero;
             for (int index = 0; index < referenceColors.Count; index++)
             {
                 LanlaZa.Maths.LinearAlgebra.Vector3d referenceLch = LabToLch(RgbToLab(referenceColors[index]));
                 for (int axis = 0; axis < 3; axis++)
                 {
-                    deviation[axis] += ZVZ.BJ(referenceLch[axis] - measuredLch[axis]) * weights[index];
+                    deviation[axis] += Math.Abs(referenceLch[axis] - measuredLch[axis]) * weights[index];
                 }
             }
             double weightSum = weights.Sum();
@@ -720,7 +731,7 @@ namespace A
             // Maps the measured lightness onto the 3D-Master lightness group scale, then rounds it
             // to a whole group; the result must be a whole or half step or EnsureHalfStep throws
             // ArgumentException.
-            double lightness = shadeMaps.MasterLightnessFit.ZJ(lch.X);
+            double lightness = shadeMaps.MasterLightnessFit.GetX(lch.X);
             lightness = Math.Round(lightness);
             EnsureHalfStep(lightness);
             // Only lightness groups 0 to 5 are accepted; anything rounding outside that range
@@ -740,7 +751,7 @@ namespace A
             }
             // Uses the chroma fit stored for the rounded lightness group; TJ holds keys 0 to 5 in
             // half steps, so a whole lightness from the range check always finds an entry.
-            double chroma = shadeMaps.TJ[lightness].ZJ(lch.Y);
+            double chroma = shadeMaps.ChromaLinefits[lightness].GetX(lch.Y);
             // Groups 0, 1 and 5 have only whole chroma steps in the table, so chroma is rounded to
             // a whole number there and to the nearest half step elsewhere, e.g. 2.3 becomes 2.5
             // and 2.2 becomes 2.
@@ -839,7 +850,7 @@ namespace A
         private static IOrderedEnumerable<ShadeCandidate> RankShades(LanlaZa.Maths.LinearAlgebra.Vector3d rgb, IEnumerable<JYZ> shades)
         {
             return shades.Select(delegate(JYZ shade)
-            { return shade.VJ(rgb); }).OrderBy(delegate(ShadeCandidate candidate)
+            { return shade.GetShadeFromMasurement(rgb); }).OrderBy(delegate(ShadeCandidate candidate)
             {
                 return candidate.Distance;
             });
@@ -873,8 +884,8 @@ namespace A
                 return value > Math.Pow(delta, 3) ? Math.Pow(value, 1.0 / 3) : (((1.0 / 3) * Math.Pow(29 / 6.0, 2) * value) + (4.0 / 29));
             };
 
-            LanlaZa.Maths.LinearAlgebra.Vector3d xyz = rgbToXyz.PZ(LanlaZa.Maths.LinearAlgebra.Vector3d.MJ(rgb, 255));
-            LanlaZa.Maths.LinearAlgebra.Vector3d whitePoint = LanlaZa.Maths.LinearAlgebra.Vector3d.MJ(new LanlaZa.Maths.LinearAlgebra.Vector3d(95.047, 100.000, 108.883), 100);
+            LanlaZa.Maths.LinearAlgebra.Vector3d xyz = rgbToXyz.PZ(rgb / 255);
+            LanlaZa.Maths.LinearAlgebra.Vector3d whitePoint = new LanlaZa.Maths.LinearAlgebra.Vector3d(95.047, 100.000, 108.883) / 100;
             LanlaZa.Maths.LinearAlgebra.Vector3d companded = new LanlaZa.Maths.LinearAlgebra.Vector3d(labCompand(xyz.X / whitePoint.X), labCompand(xyz.Y / whitePoint.Y), labCompand(xyz.Z / whitePoint.Z));
             return new LanlaZa.Maths.LinearAlgebra.Vector3d(116 * companded.Y - 16, 500 * (companded.X - companded.Y), 200 * (companded.Y - companded.Z));
         }
@@ -895,7 +906,7 @@ namespace A
                 // already companded value.
                 return value > delta ? Math.Pow(value, 3) : 3 * Math.Pow(delta, 2) * (value - (4.0 / 29));
             };
-            LanlaZa.Maths.LinearAlgebra.Vector3d whitePoint = LanlaZa.Maths.LinearAlgebra.Vector3d.MJ(new LanlaZa.Maths.LinearAlgebra.Vector3d(95.047, 100.000, 108.883), 100);
+            LanlaZa.Maths.LinearAlgebra.Vector3d whitePoint = new LanlaZa.Maths.LinearAlgebra.Vector3d(95.047, 100.000, 108.883) / 100;
             double x = whitePoint.X * labExpand(fx);
             double y = whitePoint.Y * labExpand(fy);
             double z = whitePoint.Z * labExpand(fz);

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
+using JYZ = LanlaZa.ShadeMeasurement.ShadeCalibrationSample;
 
 namespace A
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using LanlaZa.ShadeMeasurement;
+using PYZ = A.ShadeTabDescription;
 
 namespace A
 {
@@ -22,19 +23,19 @@ namespace A
                 switch (shadeTabSystem)
                 {
                     case ShadeTabSystem.IvoclarVivadentAtoD:
-                        ShadeTabSystems.Add(new LYZ());
+                        ShadeTabSystems.Add(new IvoclarVivadentShadeTabDescription());
                         break;
                     case ShadeTabSystem.VitaClassical:
-                        ShadeTabSystems.Add(new VYZ());
+                        ShadeTabSystems.Add(new VitaClassicalShadeTabDescription());
                         break;
                     case ShadeTabSystem.VitaLinearguide3DMASTER:
-                        ShadeTabSystems.Add(new GYZ());
+                        ShadeTabSystems.Add(new MasterShadeTabSystem());
                         break;
                     case ShadeTabSystem.IvoclarVivadentIPS:
-                        ShadeTabSystems.Add(new TYZ());
+                        ShadeTabSystems.Add(new VivaDentShadeTabSystem());
                         break;
                     case ShadeTabSystem.IvoclarVivadentChromascop:
-                        ShadeTabSystems.Add(new RYZ());
+                        ShadeTabSystems.Add(new ChromascopeShadeTabSystem());
                         break;
                     default:
                         throw new NotImplementedException(shadeTabSystem + " not implemented");

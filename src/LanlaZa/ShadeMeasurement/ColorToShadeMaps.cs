@@ -9,11 +9,11 @@ namespace LanlaZa.ShadeMeasurement
 	/// </summary>
 	public class ColorToShadeMaps : ModelAttachedObject, IModelAttachedObject, ITransformationTreeBranch
 	{
-		private ShadeMaps _shadeMaps;
+		private ShadeCalibration _shadeMaps;
 		private string _name;
 
 		/// <inheritdoc />
-		public ColorToShadeMaps(ShadeMaps shadeMaps)
+		public ColorToShadeMaps(ShadeCalibration shadeMaps)
 		{
 			ShadeMaps = shadeMaps;
 		}
@@ -23,7 +23,7 @@ namespace LanlaZa.ShadeMeasurement
 		{
 		}
 
-		public ShadeMaps ShadeMaps
+		public ShadeCalibration ShadeMaps
 		{
 			get => this._shadeMaps;
 			set => this._shadeMaps = value;

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Xml.Linq;
 using LanlaZa.Maths.LinearAlgebra;
 using LanlaZa.Xml.Serialization.Delphi;
+using DlmLinearFitUi = LanlaZa.ShadeMeasurement.Linefit;
+using ShadeTabSystemBase = A.ShadeTabDescription;
 
 namespace LanlaZa.ShadeMeasurement
 {
@@ -13,7 +15,7 @@ namespace LanlaZa.ShadeMeasurement
 	/// </summary>
 	public sealed class MasterShadeTabSystem : ShadeTabSystemBase
 	{
-		private List<ShadeUI> shades;
+		private List<ShadeCalibrationSample> shades;
 		private DlmLinearFitUi masterLightnessFit;
 
 		/// <summary>
@@ -25,14 +27,14 @@ namespace LanlaZa.ShadeMeasurement
 		/// <inheritdoc />
 		public MasterShadeTabSystem()
 		{
-			this.Shades = new List<ShadeUI>();
+			this.Shades = new List<ShadeCalibrationSample>();
 		}
 
 		/// <inheritdoc />
-		public override ShadeTabSystem ShadeTabSystem => ShadeTabSystem.VitaLinearguide3DMASTER;
+		public override ShadeTabSystem TabSystem => ShadeTabSystem.VitaLinearguide3DMASTER;
 
 		/// <inheritdoc />
-		public override List<ShadeUI> Shades
+		public override List<ShadeCalibrationSample> Shades
 		{
 			get => this.shades;
 			set => this.shades = value;
@@ -45,11 +47,11 @@ namespace LanlaZa.ShadeMeasurement
 		}
 
 		/// <inheritdoc />
-		public override XElement ToSveeExportXml()
+		public override XElement ToXml()
 		{
 			// Fit data is appended after whatever the base class writes, so it sits inside the
 			// element the base produces.
-			var element = base.ToSveeExportXml();
+			var element = base.ToXml();
 
 			// MasterLightnessFit must be set before export; one MasterChromaFitMap element is
 			// written per map entry, none if the map is empty.
@@ -60,18 +62,18 @@ namespace LanlaZa.ShadeMeasurement
 			return element;
 		}
 
-		public override void FromSveeExportXml(XElement element)
+		public override void FromXml(XElement element)
 		{
-			base.FromSveeExportXml(element);
+			base.FromXml(element);
 
 			// Fit elements are read from the child named after the ShadeTabSystem value, so the
 			// base export must wrap its content in an element with exactly that name.
-			var intersect = double.Parse(element.Element(this.ShadeTabSystem.ToString()).Element("MasterLightnessFit").Attribute("Intersect").Value, System.Globalization.CultureInfo.InvariantCulture);
-			var slope = double.Parse(element.Element(this.ShadeTabSystem.ToString()).Element("MasterLightnessFit").Attribute("Slope").Value, System.Globalization.CultureInfo.InvariantCulture);
+			var intersect = double.Parse(element.Element(this.TabSystem.ToString()).Element("MasterLightnessFit").Attribute("Intersect").Value, System.Globalization.CultureInfo.InvariantCulture);
+			var slope = double.Parse(element.Element(this.TabSystem.ToString()).Element("MasterLightnessFit").Attribute("Slope").Value, System.Globalization.CultureInfo.InvariantCulture);
 			this.MasterLightnessFit = new DlmLinearFitUi(intersect, slope);
 			// Replaces the whole map rather than merging, so entries present before loading are
 			// dropped.
-			this.MasterChromaFitMap = element.Element(this.ShadeTabSystem.ToString()).Elements("MasterChromaFitMap").Select(e =>
+			this.MasterChromaFitMap = element.Element(this.TabSystem.ToString()).Elements("MasterChromaFitMap").Select(e =>
 			{
 				// Invariant culture keeps "1.5" readable on machines whose locale uses a comma as
 				// the decimal separator.
@@ -87,19 +89,19 @@ namespace LanlaZa.ShadeMeasurement
 
 	public sealed class VivaDentShadeTabSystem : ShadeTabSystemBase
 	{
-		private List<ShadeUI> shades;
+		private List<ShadeCalibrationSample> shades;
 
 		/// <inheritdoc />
 		public VivaDentShadeTabSystem()
 		{
-			this.Shades = new List<ShadeUI>();
+			this.Shades = new List<ShadeCalibrationSample>();
 		}
 
 		/// <inheritdoc />
-		public override ShadeTabSystem ShadeTabSystem => ShadeTabSystem.IvoclarVivadentIPS;
+		public override ShadeTabSystem TabSystem => ShadeTabSystem.IvoclarVivadentIPS;
 
 		/// <inheritdoc />
-		public override List<ShadeUI> Shades
+		public override List<ShadeCalibrationSample> Shades
 		{
 			get => this.shades;
 			set => this.shades = value;
@@ -108,19 +110,19 @@ namespace LanlaZa.ShadeMeasurement
 
 	public sealed class ChromascopeShadeTabSystem : ShadeTabSystemBase
 	{
-		private List<ShadeUI> shades;
+		private List<ShadeCalibrationSample> shades;
 
 		/// <inheritdoc />
 		public ChromascopeShadeTabSystem()
 		{
-			this.Shades = new List<ShadeUI>();
+			this.Shades = new List<ShadeCalibrationSample>();
 		}
 
 		/// <inheritdoc />
-		public override ShadeTabSystem ShadeTabSystem => ShadeTabSystem.IvoclarVivadentChromascop;
+		public override ShadeTabSystem TabSystem => ShadeTabSystem.IvoclarVivadentChromascop;
 
 		/// <inheritdoc />
-		public override List<ShadeUI> Shades
+		public override List<ShadeCalibrationSample> Shades
 		{
 			get => this.shades;
 			set => this.shades = value;

@@ -99,7 +99,7 @@ namespace LanlaZa.ShadeMeasurement
                 writer.Write(IvoclarVivadentIPS.Length);
                 // AtoD is written before Chromascop, unlike the property order above; the reader
                 // follows this same order.
-                IvoclarVivadentIPS.ForEach(s => s.WriteToFile(writer));
+                Array.ForEach(IvoclarVivadentIPS, s => s.WriteToFile(writer));
             }
 
             bool hasIvoclarVivadentAtoD = IvoclarVivadentAtoD != null;
@@ -108,7 +108,7 @@ namespace LanlaZa.ShadeMeasurement
             if (hasIvoclarVivadentAtoD)
             {
                 writer.Write(IvoclarVivadentAtoD.Length);
-                IvoclarVivadentAtoD.ForEach(s => s.WriteToFile(writer));
+                Array.ForEach(IvoclarVivadentAtoD, s => s.WriteToFile(writer));
             }
 
             bool hasIvoclarVivadentChromascop = IvoclarVivadentChromascop != null;
@@ -117,7 +117,7 @@ namespace LanlaZa.ShadeMeasurement
             if (hasIvoclarVivadentChromascop)
             {
                 writer.Write(IvoclarVivadentChromascop.Length);
-                IvoclarVivadentChromascop.ForEach(s => s.WriteToFile(writer));
+                Array.ForEach(IvoclarVivadentChromascop, s => s.WriteToFile(writer));
             }
         }
 

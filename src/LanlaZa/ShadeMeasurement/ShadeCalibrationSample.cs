@@ -26,12 +26,12 @@ namespace LanlaZa.ShadeMeasurement
         /// </summary>
         /// <param name="xyz"></param>
         /// <returns></returns>
-        internal MeassuredShade GetShadeFromMasurement(Vector3d xyz)
+        internal A.ShadeMatcher.ShadeCandidate GetShadeFromMasurement(Vector3d xyz)
         {
-            // The measured XYZ goes to Lab relative to this sample's own Lab value.
-            Vector3d lab = Vector3d.ToLab(XyzValue.GetXyzValue(xyz), LabValue);
+            // The measured colour goes to Lab, relative to this sample's own Lab value.
+            Vector3d lab = A.ShadeMatcher.RgbToLab(xyz) - LabValue;
            
-            MeassuredShade ret = new MeassuredShade(this, lab);
+            A.ShadeMatcher.ShadeCandidate ret = new A.ShadeMatcher.ShadeCandidate(this, lab);
           
             return ret;
         }

@@ -39,8 +39,8 @@ namespace LanlaZa.ShadeMeasurement
 			{
 				// A new ShadeMaps is built on every call, so each call rereads the bytes and
 				// replaces any earlier maps on the held object.
-				_object.ShadeMaps = new ShadeMaps();
-				_object.ShadeMaps.StreamReadObject(reader);
+				_object.ShadeMaps = new ShadeCalibration();
+				_object.ShadeMaps.ReadFromFile(reader);
 			}
 
 			return _object;
@@ -102,7 +102,7 @@ namespace LanlaZa.ShadeMeasurement
 			contentNode.InnerText = Convert.ToBase64String(_binaryData);
 		}
 
-		private byte[] GenerateBinaryData(ShadeMaps shadeMaps)
+		private byte[] GenerateBinaryData(ShadeCalibration shadeMaps)
 		{
 			using (var outStream = new MemoryStream())
 			{
@@ -110,8 +110,8 @@ namespace LanlaZa.ShadeMeasurement
 				// the maps are misread.
 				using (var binaryWriter = new BinaryWriter(outStream, Encoding.Unicode))
 				{
-					shadeMaps.StreamWriteObject(binaryWriter);
-					// Taken inside the writer's using block, after StreamWriteObject, so
+					shadeMaps.WriteToFile(binaryWriter);
+					// Taken inside the writer's using block, after WriteToFile, so
 					// everything written is in the array before disposal.
 					return outStream.ToArray();
 				}
