@@ -54,7 +54,7 @@ namespace LanlaZa.ShadeMeasurement.Tests
             Assert.Equal(16, maps.IvoclarVivadentIPS.Length);
             Assert.Equal(16, maps.IvoclarVivadentAtoD.Length);
             Assert.Equal(16, maps.IvoclarVivadentChromascop.Length);
-            Vector3f a3 = (ShadeMatcher.LabToLinearRgb(maps.VitaClassicShades.Single(s => s.Name == "A3").LabValue) / (1.0 / 255)).ToVector3f();
+            Vector3f a3 = ShadeMatcherTests.ColorOf(maps.VitaClassicShades.Single(s => s.Name == "A3").LabValue);
             var empty = new System.Collections.Generic.List<Vector3d>();
             var noWeights = new System.Collections.Generic.List<double>();
             ShadeUI chromascop = ShadeMatcher.MatchShades(a3, ShadeMatcher.IvoclarVivadentChromascopSystemName, maps, empty, noWeights).Single();

@@ -730,9 +730,10 @@ namespace A
             string letter = ((ZYZ)candidate.Shade).Letter.ToString();
             // Maps the measured lightness onto the 3D-Master lightness group scale, then rounds it
             // to a whole group; the result must be a whole or half step or EnsureHalfStep throws
-            // ArgumentException.
+            // ArgumentException. Adding zero turns a minus zero from rounding into zero, which the
+            // name format writes as "0", not "-0".
             double lightness = shadeMaps.MasterLightnessFit.GetX(lch.X);
-            lightness = Math.Round(lightness);
+            lightness = Math.Round(lightness) + 0.0;
             EnsureHalfStep(lightness);
             // Only lightness groups 0 to 5 are accepted; anything rounding outside that range
             // yields no 3D-Master name, and the caller then falls back to the ranked nearest tab.
