@@ -8,8 +8,6 @@ namespace LanlaZa
     {
         public enum LY
         {
-            Info,
-            Warning,
             Error
         }
 

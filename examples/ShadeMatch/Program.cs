@@ -16,11 +16,12 @@ if (args.Length != 3 && args.Length != 4 && args.Length != 7)
 }
 
 Func<int, float> number = index => float.Parse(args[index], CultureInfo.InvariantCulture);
+Func<int, int> whole = index => args.Length > 4 ? int.Parse(args[index], CultureInfo.InvariantCulture) : 0;
 var color = new Vector3f(number(0), number(1), number(2));
 string system = args.Length > 3 ? args[3] : ShadeMatcher.VitaClassicalSystemName;
-int calibration = args.Length > 4 ? (int)number(4) : 0;
-int scanner = args.Length > 4 ? (int)number(5) : 0;
-int algorithm = args.Length > 4 ? (int)number(6) : 0;
+int calibration = whole(4);
+int scanner = whole(5);
+int algorithm = whole(6);
 
 ColorToShadeMaps maps = ShadeMatcher.GetShadeMaps(calibration, scanner, algorithm);
 if (maps == null)

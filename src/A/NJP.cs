@@ -24,8 +24,7 @@ namespace A
         }
 
         /// <summary>
-        /// Loads a protected document from a stream; a wrong key or a damaged stream throws
-        /// CryptographicException.
+        /// Loads a protected document from a stream; a wrong key or a damaged stream throws.
         /// </summary>
         public static XDocument JJ(Stream stream, String key)
         {
