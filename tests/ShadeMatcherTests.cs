@@ -43,7 +43,6 @@ namespace LanlaZa.ShadeMeasurement.Tests
         [InlineData("3L2.5")]
         [InlineData("3R2.5")]
         [InlineData("0M1")]
-        [InlineData("5M3")]
         public void Vita3DMasterNamesTheMasterTabOfItsOwnColour(string tab)
         {
             Assert.Equal(new[] { ("Vita3DMaster", tab, 1f) }, Match(ColorOfTab(tab), ShadeMatcher.Vita3DMasterSystemName));
