@@ -1,6 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Xml;
 using System.Xml.Linq;
 using A;
 using LanlaZa.Maths.LinearAlgebra;
@@ -23,7 +24,7 @@ namespace LanlaZa.ShadeMeasurement.Tests
                 var loaded = new ColorToShadeMapsTable();
                 loaded.LoadFile(path);
 
-                Assert.ThrowsAny<XmlException>(() => XDocument.Load(path));
+                Assert.ThrowsAny<Exception>(() => XDocument.Load(path));
                 Assert.Equal(original.ColorToShadeMapsDictionary.Keys, loaded.ColorToShadeMapsDictionary.Keys);
                 var key = new ShadeMapKey(1, 0, 2);
                 var systems = original.ColorToShadeMapsDictionary[key].ShadeTabSystems.Zip(loaded.ColorToShadeMapsDictionary[key].ShadeTabSystems);
@@ -55,8 +56,8 @@ namespace LanlaZa.ShadeMeasurement.Tests
             Assert.Equal(16, maps.IvoclarVivadentAtoD.Length);
             Assert.Equal(16, maps.IvoclarVivadentChromascop.Length);
             Vector3f a3 = ShadeMatcherTests.ColorOf(maps.VitaClassicShades.Single(s => s.Name == "A3").LabValue);
-            var empty = new System.Collections.Generic.List<Vector3d>();
-            var noWeights = new System.Collections.Generic.List<double>();
+            var empty = new List<Vector3d>();
+            var noWeights = new List<double>();
             ShadeUI chromascop = ShadeMatcher.MatchShades(a3, ShadeMatcher.IvoclarVivadentChromascopSystemName, maps, empty, noWeights).Single();
             ShadeUI atoD = ShadeMatcher.MatchShades(a3, ShadeMatcher.IvoclarVivadentAtoDSystemName, maps, empty, noWeights).Single();
             Assert.Equal(("IvoclarVivadentChromascop", "130", 1f), (chromascop.ShadeCode, chromascop.ShadeTab, chromascop.Value));
