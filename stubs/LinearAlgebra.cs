@@ -75,7 +75,7 @@ namespace LanlaZa.Maths.LinearAlgebra
         public Vector3d ToVector3d() => new Vector3d(X, Y, Z);
 
         /// <summary>Dot product.</summary>
-        public double Multiply(Vector3d other) => X * other.X + Y * other.Y + Z * other.Z;
+        public double Multiply(Vector3d other) => ToVector3d().FZ(other);
 
         /// <summary>True when any component is NaN: an invalid measurement.</summary>
         public bool VJ() => float.IsNaN(X) || float.IsNaN(Y) || float.IsNaN(Z);

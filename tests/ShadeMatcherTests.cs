@@ -18,7 +18,7 @@ namespace LanlaZa.ShadeMeasurement.Tests
 
         private static Vector3f ColorOfTab(string tab) => ColorOf(LabOf(tab));
 
-        private static List<(string, string, float)> Match(Vector3f color, string system, ShadeCalibration maps = null, ShadeType shadeType = ShadeType.ToothShade, List<Vector3d> references = null)
+        internal static List<(string, string, float)> Match(Vector3f color, string system, ShadeCalibration maps = null, ShadeType shadeType = ShadeType.ToothShade, List<Vector3d> references = null)
         {
             references = references ?? new List<Vector3d>();
             return ShadeMatcher.MatchShades(color, system, maps ?? Legacy, references, references.Select(r => 1.0).ToList(), shadeType)

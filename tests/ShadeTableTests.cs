@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -56,12 +55,8 @@ namespace LanlaZa.ShadeMeasurement.Tests
             Assert.Equal(16, maps.IvoclarVivadentAtoD.Length);
             Assert.Equal(16, maps.IvoclarVivadentChromascop.Length);
             Vector3f a3 = ShadeMatcherTests.ColorOf(maps.VitaClassicShades.Single(s => s.Name == "A3").LabValue);
-            var empty = new List<Vector3d>();
-            var noWeights = new List<double>();
-            ShadeUI chromascop = ShadeMatcher.MatchShades(a3, ShadeMatcher.IvoclarVivadentChromascopSystemName, maps, empty, noWeights).Single();
-            ShadeUI atoD = ShadeMatcher.MatchShades(a3, ShadeMatcher.IvoclarVivadentAtoDSystemName, maps, empty, noWeights).Single();
-            Assert.Equal(("IvoclarVivadentChromascop", "130", 1f), (chromascop.ShadeCode, chromascop.ShadeTab, chromascop.Value));
-            Assert.Equal(("IvoclarVivadentAtoD", "A3", 1f), (atoD.ShadeCode, atoD.ShadeTab, atoD.Value));
+            Assert.Equal(new[] { ("IvoclarVivadentChromascop", "130", 1f) }, ShadeMatcherTests.Match(a3, ShadeMatcher.IvoclarVivadentChromascopSystemName, maps));
+            Assert.Equal(new[] { ("IvoclarVivadentAtoD", "A3", 1f) }, ShadeMatcherTests.Match(a3, ShadeMatcher.IvoclarVivadentAtoDSystemName, maps));
         }
 
         [Theory]
