@@ -75,6 +75,12 @@ namespace LanlaZa.ShadeMeasurement.Tests
         }
 
         [Fact]
+        public void CombinedMasterLetterFlagsDoNotHoldAThirdLetter()
+        {
+            Assert.False((MasterLetterFlags.L | MasterLetterFlags.M).HasFlag(MasterLetterFlags.R));
+        }
+
+        [Fact]
         public void ShadeMapsCarriedWithAModelAsBinaryDataComeBackTheSame()
         {
             ShadeCalibration maps = ShadeMatcher.GetShadeMaps(2, 0, 0).ShadeMaps;
