@@ -84,7 +84,7 @@ namespace LanlaZa.ShadeMeasurement.Tests
         }
 
         [Fact]
-        public void GetNormalIsTheMeanFacetNormalWithinTheRadiusOrTheXAxisWhereTheyCancel()
+        public void GetNormalIsTheMeanFacetNormalWithinTheRadiusOrTheXAxisWhereTheyCancelOrNoneLiesWithin()
         {
             var centres = new[] { new Vector3f(0, 0, 0), new Vector3f(0.5f, 0, 0), new Vector3f(0, 0.5f, 0), new Vector3f(3, 0, 0) };
             var measurement = new VitaShadeMeasurement { Position = new Vector3f(0, 0, 0), Radius = 1 };
@@ -95,6 +95,7 @@ namespace LanlaZa.ShadeMeasurement.Tests
 
             var cancelling = new BaseObjectTracker<IVertex, IFacet>(centres, new[] { new Vector3f(0, 1, 0), new Vector3f(0, -0.5f, 0.8660254f), new Vector3f(0, -0.5f, -0.8660254f), new Vector3f(0, -1, 0) });
             Assert.Equal(Vector3d.XAxis, measurement.GetNormal(cancelling));
+            Assert.Equal(Vector3d.XAxis, new VitaShadeMeasurement { Position = new Vector3f(9, 9, 9), Radius = 1 }.GetNormal(model));
         }
     }
 }

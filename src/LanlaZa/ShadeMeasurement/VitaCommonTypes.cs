@@ -293,13 +293,15 @@ namespace LanlaZa.ShadeMeasurement {
 				}
 			}
 
-			// With no facets found this divides a zero vector by zero.
-			foundMeanNormal = foundMeanNormal / found.Count;
+			// With no facets found the mean stays the zero vector.
+			if (found.Count > 0)
+				foundMeanNormal = foundMeanNormal / found.Count;
 			// Copied into a local so the lambda can capture it, since out parameters cannot be
 			// captured.
 			var meanNormal = foundMeanNormal;
-			// Take the most directed facets
-			return found.Where(index => vitaModel.GetNormalAt(index).Multiply(meanNormal) > -0.2);
+			// Take the most directed facets, reading their normals under the read lock
+			using (vitaModel.GetReadLock())
+				return found.Where(index => vitaModel.GetNormalAt(index).Multiply(meanNormal) > -0.2).ToList();
 		}
 	}
 }
