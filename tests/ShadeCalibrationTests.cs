@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using A;
 using LanlaZa.Maths.LinearAlgebra;
 using LanlaZa.ShadeMeasurement;
 using Xunit;

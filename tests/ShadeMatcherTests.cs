@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using A;
 using LanlaZa.Maths.LinearAlgebra;
 using LanlaZa.ShadeMeasurement;
 using Xunit;

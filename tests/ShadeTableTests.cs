@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using A;
 using LanlaZa.Maths.LinearAlgebra;
 using LanlaZa.ShadeMeasurement;
 using Xunit;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using A;
 using LanlaZa.Maths.LinearAlgebra;
 using LanlaZa.ShadeMeasurement;
 

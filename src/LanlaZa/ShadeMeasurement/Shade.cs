@@ -5,7 +5,7 @@ using System.Xml.Linq;
 using LanlaZa.Maths.LinearAlgebra;
 using LanlaZa.Xml.Serialization.Delphi;
 using DlmLinearFitUi = LanlaZa.ShadeMeasurement.Linefit;
-using ShadeTabSystemBase = A.ShadeTabDescription;
+using ShadeTabSystemBase = LanlaZa.ShadeMeasurement.ShadeTabDescription;
 
 namespace LanlaZa.ShadeMeasurement
 {

@@ -26,12 +26,12 @@ namespace LanlaZa.ShadeMeasurement
         /// </summary>
         /// <param name="xyz"></param>
         /// <returns></returns>
-        internal A.ShadeMatcher.ShadeCandidate GetShadeFromMasurement(Vector3d xyz)
+        internal ShadeMatcher.ShadeCandidate GetShadeFromMasurement(Vector3d xyz)
         {
             // The measured colour goes to Lab, relative to this sample's own Lab value.
-            Vector3d lab = A.ShadeMatcher.RgbToLab(xyz) - LabValue;
+            Vector3d lab = ShadeMatcher.RgbToLab(xyz) - LabValue;
            
-            A.ShadeMatcher.ShadeCandidate ret = new A.ShadeMatcher.ShadeCandidate(this, lab);
+            ShadeMatcher.ShadeCandidate ret = new ShadeMatcher.ShadeCandidate(this, lab);
           
             return ret;
         }

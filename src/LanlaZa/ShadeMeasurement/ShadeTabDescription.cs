@@ -7,7 +7,7 @@ using System.Linq;
 using System.Xml.Linq;
 using JYZ = LanlaZa.ShadeMeasurement.ShadeCalibrationSample;
 
-namespace A
+namespace LanlaZa.ShadeMeasurement
 {
     /// <summary>
     /// Base class for a shade guide: the tab system that identifies it and the list of shade tabs,

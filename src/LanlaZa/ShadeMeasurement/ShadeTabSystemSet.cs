@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
-using LanlaZa.ShadeMeasurement;
-using PYZ = A.ShadeTabDescription;
+using PYZ = LanlaZa.ShadeMeasurement.ShadeTabDescription;
 
-namespace A
+namespace LanlaZa.ShadeMeasurement
 {
     /// <summary>
     /// Always holds one entry per ShadeTabSystem value, in enum order.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 
-namespace A
+namespace LanlaZa.ShadeMeasurement
 {
     /// <summary>
     /// Holds one set of shade-guide tables per scanner type, color-calibration version and

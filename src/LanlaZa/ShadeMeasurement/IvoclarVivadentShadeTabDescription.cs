@@ -1,9 +1,8 @@
-using LanlaZa.ShadeMeasurement;
 using System.Collections.Generic;
 using System.Diagnostics;
 using JYZ = LanlaZa.ShadeMeasurement.ShadeCalibrationSample;
 
-namespace A
+namespace LanlaZa.ShadeMeasurement
 {
     /// <summary>
     /// Shade guide for the IvoclarVivadentAtoD tab system. It starts with an empty shade list.

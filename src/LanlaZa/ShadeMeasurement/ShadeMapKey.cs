@@ -1,4 +1,4 @@
-namespace A
+namespace LanlaZa.ShadeMeasurement
 {
     public class ShadeMapKey
     {

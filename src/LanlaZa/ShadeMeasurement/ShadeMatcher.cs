@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LanlaZa.Maths.LinearAlgebra;
-using LanlaZa.ShadeMeasurement;
 
 using LanlaZa;
 using COZ = LanlaZa.ShadeMeasurement.ShadeCalibration;
@@ -11,13 +10,13 @@ using ZYZ = LanlaZa.ShadeMeasurement.MasterShade;
 using AYZ = LanlaZa.ShadeMeasurement.Linefit;
 using IYZ = LanlaZa.ShadeMeasurement.ColorToShadeMaps;
 using UYZ = LanlaZa.ShadeMeasurement.ShadeUI;
-using PHZ = A.ColorToShadeMapsTable;
-using VHZ = A.ShadeMapKey;
-using LHZ = A.ShadeTabSystemSet;
-using PYZ = A.ShadeTabDescription;
+using PHZ = LanlaZa.ShadeMeasurement.ColorToShadeMapsTable;
+using VHZ = LanlaZa.ShadeMeasurement.ShadeMapKey;
+using LHZ = LanlaZa.ShadeMeasurement.ShadeTabSystemSet;
+using PYZ = LanlaZa.ShadeMeasurement.ShadeTabDescription;
 using GYZ = LanlaZa.ShadeMeasurement.MasterShadeTabSystem;
 
-namespace A
+namespace LanlaZa.ShadeMeasurement
 {
     public static class ShadeMatcher
 	{

@@ -1,6 +1,6 @@
 using System;
 
-namespace A
+namespace LanlaZa.ShadeMeasurement
 {
    [Flags]
     public enum MasterLetterFlags

@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
 
-namespace A
+namespace LanlaZa.ShadeMeasurement
 {
     /// <summary>
     /// The protected file format of the shade-guide table: the XML document encrypted with AES,
