@@ -56,7 +56,7 @@ namespace LanlaZa.ShadeMeasurement
 
         public void LoadFile(String filename)
         {
-            XDocument xDocument = NJP.PJ(filename, FileKey);
+            XDocument xDocument = ProtectedXmlFile.Load(filename, FileKey);
 
             // Replaces the whole dictionary, so tables loaded earlier are dropped rather than
             // merged.
@@ -69,7 +69,7 @@ namespace LanlaZa.ShadeMeasurement
             // resource name must match the embedded file exactly.
             using (var stream = GetType().Assembly.GetManifestResourceStream(ColorToShadeMapsTableNameInResource))
             {
-                XDocument xDocument = NJP.JJ(stream, FileKey);
+                XDocument xDocument = ProtectedXmlFile.Load(stream, FileKey);
 
                 DelTop(xDocument);
             }
@@ -77,7 +77,7 @@ namespace LanlaZa.ShadeMeasurement
 
         public void SaveFile(String filename)
         {
-            NJP.ZJ(ToDocument(), filename, FileKey);
+            ProtectedXmlFile.Save(ToDocument(), filename, FileKey);
         }
 
         /// <summary>

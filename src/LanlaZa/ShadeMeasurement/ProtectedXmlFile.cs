@@ -10,23 +10,23 @@ namespace LanlaZa.ShadeMeasurement
     /// The protected file format of the shade-guide table: the XML document encrypted with AES,
     /// whose key is the SHA-256 hash of the key text, behind the fresh IV it was encrypted with.
     /// </summary>
-    internal static class NJP
+    internal static class ProtectedXmlFile
     {
         /// <summary>
         /// Loads a protected document from a file.
         /// </summary>
-        public static XDocument PJ(String filename, String key)
+        public static XDocument Load(String filename, String key)
         {
             using (var stream = File.OpenRead(filename))
             {
-                return JJ(stream, key);
+                return Load(stream, key);
             }
         }
 
         /// <summary>
         /// Loads a protected document from a stream; a wrong key or a damaged stream throws.
         /// </summary>
-        public static XDocument JJ(Stream stream, String key)
+        public static XDocument Load(Stream stream, String key)
         {
             using (var aes = CreateAes(key))
             {
@@ -43,7 +43,7 @@ namespace LanlaZa.ShadeMeasurement
         /// <summary>
         /// Saves the document to a file in the protected format, under a new IV each time.
         /// </summary>
-        public static void ZJ(XDocument document, String filename, String key)
+        public static void Save(XDocument document, String filename, String key)
         {
             using (var aes = CreateAes(key))
             using (var stream = File.Create(filename))
