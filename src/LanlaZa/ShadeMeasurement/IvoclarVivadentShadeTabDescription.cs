@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Diagnostics;
-using JYZ = LanlaZa.ShadeMeasurement.ShadeCalibrationSample;
 
 namespace LanlaZa.ShadeMeasurement
 {
@@ -9,16 +8,16 @@ namespace LanlaZa.ShadeMeasurement
     /// </summary>
     public sealed class IvoclarVivadentShadeTabDescription : ShadeTabDescription
     {
-        private List<JYZ> shades;
+        private List<ShadeCalibrationSample> shades;
 
         [DebuggerNonUserCode, DebuggerStepThrough]
         public IvoclarVivadentShadeTabDescription()
         {
             // The list is initialised here so that ToXml works before any shades are added.
-            this.Shades = new List<JYZ>();
+            this.Shades = new List<ShadeCalibrationSample>();
         }
 
-        public override List<JYZ> Shades { [DebuggerStepThrough, DebuggerNonUserCode] get { return shades; } [DebuggerNonUserCode, DebuggerStepThrough] set { shades = value; } }
+        public override List<ShadeCalibrationSample> Shades { [DebuggerStepThrough, DebuggerNonUserCode] get { return shades; } [DebuggerNonUserCode, DebuggerStepThrough] set { shades = value; } }
 
         public override LanlaZa.ShadeMeasurement.ShadeTabSystem TabSystem
         {

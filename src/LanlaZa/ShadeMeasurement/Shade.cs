@@ -4,8 +4,6 @@ using System.Linq;
 using System.Xml.Linq;
 using LanlaZa.Maths.LinearAlgebra;
 using LanlaZa.Xml.Serialization.Delphi;
-using DlmLinearFitUi = LanlaZa.ShadeMeasurement.Linefit;
-using ShadeTabSystemBase = LanlaZa.ShadeMeasurement.ShadeTabDescription;
 
 namespace LanlaZa.ShadeMeasurement
 {
@@ -13,16 +11,16 @@ namespace LanlaZa.ShadeMeasurement
 	/// Shade tab system that also carries a fitted lightness line and one fitted chroma line per
 	/// lightness value, keyed by that value.
 	/// </summary>
-	public sealed class MasterShadeTabSystem : ShadeTabSystemBase
+	public sealed class MasterShadeTabSystem : ShadeTabDescription
 	{
 		private List<ShadeCalibrationSample> shades;
-		private DlmLinearFitUi masterLightnessFit;
+		private Linefit masterLightnessFit;
 
 		/// <summary>
 		/// Keys are parsed doubles, so two XML entries with the same DML value make loading throw
 		/// on the duplicate key.
 		/// </summary>
-		public Dictionary<double, DlmLinearFitUi> MasterChromaFitMap = new Dictionary<double, DlmLinearFitUi>();
+		public Dictionary<double, Linefit> MasterChromaFitMap = new Dictionary<double, Linefit>();
 
 		/// <inheritdoc />
 		public MasterShadeTabSystem()
@@ -40,7 +38,7 @@ namespace LanlaZa.ShadeMeasurement
 			set => this.shades = value;
 		}
 
-		public DlmLinearFitUi MasterLightnessFit
+		public Linefit MasterLightnessFit
 		{
 			get => this.masterLightnessFit;
 			set => this.masterLightnessFit = value;
@@ -70,7 +68,7 @@ namespace LanlaZa.ShadeMeasurement
 			// base export must wrap its content in an element with exactly that name.
 			var intersect = double.Parse(element.Element(this.TabSystem.ToString()).Element("MasterLightnessFit").Attribute("Intersect").Value, System.Globalization.CultureInfo.InvariantCulture);
 			var slope = double.Parse(element.Element(this.TabSystem.ToString()).Element("MasterLightnessFit").Attribute("Slope").Value, System.Globalization.CultureInfo.InvariantCulture);
-			this.MasterLightnessFit = new DlmLinearFitUi(intersect, slope);
+			this.MasterLightnessFit = new Linefit(intersect, slope);
 			// Replaces the whole map rather than merging, so entries present before loading are
 			// dropped.
 			this.MasterChromaFitMap = element.Element(this.TabSystem.ToString()).Elements("MasterChromaFitMap").Select(e =>
@@ -81,13 +79,13 @@ namespace LanlaZa.ShadeMeasurement
 				var masterIntersect = double.Parse(e.Attribute("Intersect").Value, System.Globalization.CultureInfo.InvariantCulture);
 				var masterSlope = double.Parse(e.Attribute("Slope").Value, System.Globalization.CultureInfo.InvariantCulture);
 
-				return new KeyValuePair<double, DlmLinearFitUi>(masterDml, new DlmLinearFitUi(masterIntersect, masterSlope));
+				return new KeyValuePair<double, Linefit>(masterDml, new Linefit(masterIntersect, masterSlope));
 
 			}).ToDictionary(e => e.Key, e => e.Value);
 		}
 	}
 
-	public sealed class VivaDentShadeTabSystem : ShadeTabSystemBase
+	public sealed class VivaDentShadeTabSystem : ShadeTabDescription
 	{
 		private List<ShadeCalibrationSample> shades;
 
@@ -108,7 +106,7 @@ namespace LanlaZa.ShadeMeasurement
 		}
 	}
 
-	public sealed class ChromascopeShadeTabSystem : ShadeTabSystemBase
+	public sealed class ChromascopeShadeTabSystem : ShadeTabDescription
 	{
 		private List<ShadeCalibrationSample> shades;
 

@@ -4,17 +4,10 @@ using System.Linq;
 using LanlaZa.Maths.LinearAlgebra;
 
 using LanlaZa;
-using COZ = LanlaZa.ShadeMeasurement.ShadeCalibration;
+// Short names for the rows of the legacy data tables below.
 using JYZ = LanlaZa.ShadeMeasurement.ShadeCalibrationSample;
 using ZYZ = LanlaZa.ShadeMeasurement.MasterShade;
 using AYZ = LanlaZa.ShadeMeasurement.Linefit;
-using IYZ = LanlaZa.ShadeMeasurement.ColorToShadeMaps;
-using UYZ = LanlaZa.ShadeMeasurement.ShadeUI;
-using PHZ = LanlaZa.ShadeMeasurement.ColorToShadeMapsTable;
-using VHZ = LanlaZa.ShadeMeasurement.ShadeMapKey;
-using LHZ = LanlaZa.ShadeMeasurement.ShadeTabSystemSet;
-using PYZ = LanlaZa.ShadeMeasurement.ShadeTabDescription;
-using GYZ = LanlaZa.ShadeMeasurement.MasterShadeTabSystem;
 
 namespace LanlaZa.ShadeMeasurement
 {
@@ -27,12 +20,12 @@ namespace LanlaZa.ShadeMeasurement
         public const string IvoclarVivadentChromascopSystemName = "IvoclarVivadentChromascop";
         public const int DefaultThreshold = 30;
         /// <summary>
-        /// Built on first use, because building the maps from PHZ may be costly; Lazy makes the
-        /// build thread-safe and runs it once.
+        /// Built on first use, because building the maps from the ColorToShadeMapsTable resource
+        /// may be costly; Lazy makes the build thread-safe and runs it once.
         /// </summary>
-        private static Lazy<Dictionary<VHZ, LHZ>> ColorToShadeMaps = new Lazy<Dictionary<VHZ, LHZ>>(delegate()
+        private static Lazy<Dictionary<ShadeMapKey, ShadeTabSystemSet>> ColorToShadeMaps = new Lazy<Dictionary<ShadeMapKey, ShadeTabSystemSet>>(delegate()
         {
-            PHZ builder = new PHZ();
+            ColorToShadeMapsTable builder = new ColorToShadeMapsTable();
             builder.LoadFromResource();
             return builder.ColorToShadeMapsDictionary;
         });
@@ -41,11 +34,11 @@ namespace LanlaZa.ShadeMeasurement
         /// Lab values, a linear fit from L to 3D-Master lightness group, and a chroma fit for each
         /// group.
         /// </summary>
-        private static readonly Dictionary<int, COZ> LegacyShadeMaps = new Dictionary<int, COZ>
+        private static readonly Dictionary<int, ShadeCalibration> LegacyShadeMaps = new Dictionary<int, ShadeCalibration>
 		{
 			
 			{
-				0, new COZ
+				0, new ShadeCalibration
 				{
                     VitaClassicShades = new JYZ[]
                     {
@@ -135,7 +128,7 @@ namespace LanlaZa.ShadeMeasurement
 				}
 			},
 			{
-				1, new COZ
+				1, new ShadeCalibration
 				{
                     VitaClassicShades = new JYZ[]
 				    {
@@ -225,7 +218,7 @@ namespace LanlaZa.ShadeMeasurement
 				}
 			},
 			{
-				2, new COZ
+				2, new ShadeCalibration
 				{
                     VitaClassicShades = new JYZ[]
 				    {
@@ -337,7 +330,7 @@ namespace LanlaZa.ShadeMeasurement
         }
         public static LanlaZa.Maths.LinearAlgebra.Vector3d GetShadeRgb(string shadeName, int calibrationVersion, int scannerType, int algorithmVersion)
         {
-            IYZ shadeMapsHolder = GetShadeMaps(calibrationVersion, scannerType, algorithmVersion);
+            ColorToShadeMaps shadeMapsHolder = GetShadeMaps(calibrationVersion, scannerType, algorithmVersion);
             if (shadeMapsHolder != null)
             {
                 return GetShadeRgb(shadeName, shadeMapsHolder.ShadeMaps);
@@ -348,21 +341,21 @@ namespace LanlaZa.ShadeMeasurement
         /// Looks in the master tabs first and then the classic tabs; an unknown name or a null map
         /// returns black (0, 0, 0).
         /// </summary>
-        public static LanlaZa.Maths.LinearAlgebra.Vector3d GetShadeRgb(string shadeName, COZ shadeMaps)
+        public static LanlaZa.Maths.LinearAlgebra.Vector3d GetShadeRgb(string shadeName, ShadeCalibration shadeMaps)
         {
             if (shadeMaps != null)
             {
-                JYZ shade = null;
+                ShadeCalibrationSample shade = null;
                 if (shadeMaps.MasterShades != null)
                 {
-                    shade = ((IEnumerable<JYZ>)shadeMaps.MasterShades).FirstOrDefault(delegate(JYZ candidate)
+                    shade = ((IEnumerable<ShadeCalibrationSample>)shadeMaps.MasterShades).FirstOrDefault(delegate(ShadeCalibrationSample candidate)
                     {
                         return candidate.Name.Equals(shadeName);
                     });
                 }
                 if ((shade == null) && (shadeMaps.VitaClassicShades != null))
                 {
-                    shade = shadeMaps.VitaClassicShades.FirstOrDefault(delegate(JYZ candidate)
+                    shade = shadeMaps.VitaClassicShades.FirstOrDefault(delegate(ShadeCalibrationSample candidate)
                     {
                         return candidate.Name.Equals(shadeName);
                     });
@@ -379,7 +372,7 @@ namespace LanlaZa.ShadeMeasurement
         /// unknown keys. Scanner type above 0 together with algorithm version above 1 selects the
         /// generated maps; every other combination uses the three built-in legacy tables.
         /// </summary>
-        public static IYZ GetShadeMaps(int calibrationVersion, int scannerType, int algorithmVersion)
+        public static ColorToShadeMaps GetShadeMaps(int calibrationVersion, int scannerType, int algorithmVersion)
         {
             if (calibrationVersion < 0)
             {
@@ -387,42 +380,42 @@ namespace LanlaZa.ShadeMeasurement
             }
             if ((scannerType > 0) && (algorithmVersion > 1))
             {
-                if (!ColorToShadeMaps.Value.ContainsKey(new VHZ(scannerType, calibrationVersion, algorithmVersion)))
+                if (!ColorToShadeMaps.Value.ContainsKey(new ShadeMapKey(scannerType, calibrationVersion, algorithmVersion)))
                 {
                     VY.HJ("Unknown color calibration kit version, or scannerType, or modelColoringAlgoritmVersion", null, VY.LY.Error, null);
                     return null;
                 }
-                // Each required shade system must be present in the generated map, or the cast
-                // result is null and Shades throws NullReferenceException.
-                COZ shadeMaps = new COZ();
-                List<PYZ> shadeTabSystems = ColorToShadeMaps.Value[new VHZ(scannerType, calibrationVersion, algorithmVersion)].ShadeTabSystems;
-                shadeMaps.VitaClassicShades = (shadeTabSystems.FirstOrDefault(delegate(PYZ system)
+                // Each required shade system must be present in the generated map, or the lookup
+                // gives null and Shades throws NullReferenceException.
+                ShadeCalibration shadeMaps = new ShadeCalibration();
+                List<ShadeTabDescription> shadeTabSystems = ColorToShadeMaps.Value[new ShadeMapKey(scannerType, calibrationVersion, algorithmVersion)].ShadeTabSystems;
+                shadeMaps.VitaClassicShades = shadeTabSystems.FirstOrDefault(delegate(ShadeTabDescription system)
                 {
                     return system.TabSystem == LanlaZa.ShadeMeasurement.ShadeTabSystem.VitaClassical;
-                }) as PYZ).Shades.ToArray();
-                GYZ masterSystem = shadeTabSystems.FirstOrDefault(delegate(PYZ system)
+                }).Shades.ToArray();
+                MasterShadeTabSystem masterSystem = shadeTabSystems.FirstOrDefault(delegate(ShadeTabDescription system)
                 {
                     return system.TabSystem == LanlaZa.ShadeMeasurement.ShadeTabSystem.VitaLinearguide3DMASTER;
-                }) as GYZ;
-                shadeMaps.MasterShades = masterSystem.Shades.Select(delegate(JYZ shade)
+                }) as MasterShadeTabSystem;
+                shadeMaps.MasterShades = masterSystem.Shades.Select(delegate(ShadeCalibrationSample shade)
                 {
-                    return new ZYZ(shade);
+                    return new MasterShade(shade);
                 }).ToArray();
                 shadeMaps.ChromaLinefits = masterSystem.MasterChromaFitMap;
                 shadeMaps.MasterLightnessFit = masterSystem.MasterLightnessFit;
-                shadeMaps.IvoclarVivadentIPS = (shadeTabSystems.FirstOrDefault(delegate(PYZ system)
+                shadeMaps.IvoclarVivadentIPS = shadeTabSystems.FirstOrDefault(delegate(ShadeTabDescription system)
                 {
                     return system.TabSystem == LanlaZa.ShadeMeasurement.ShadeTabSystem.IvoclarVivadentIPS;
-                }) as PYZ).Shades.ToArray();
-                shadeMaps.IvoclarVivadentChromascop = (shadeTabSystems.FirstOrDefault(delegate(PYZ system)
+                }).Shades.ToArray();
+                shadeMaps.IvoclarVivadentChromascop = shadeTabSystems.FirstOrDefault(delegate(ShadeTabDescription system)
                 {
                     return system.TabSystem == LanlaZa.ShadeMeasurement.ShadeTabSystem.IvoclarVivadentChromascop;
-                }) as PYZ).Shades.ToArray();
-                shadeMaps.IvoclarVivadentAtoD = (shadeTabSystems.FirstOrDefault(delegate(PYZ system)
+                }).Shades.ToArray();
+                shadeMaps.IvoclarVivadentAtoD = shadeTabSystems.FirstOrDefault(delegate(ShadeTabDescription system)
                 {
                     return system.TabSystem == LanlaZa.ShadeMeasurement.ShadeTabSystem.IvoclarVivadentAtoD;
-                }) as PYZ).Shades.ToArray();
-                return new IYZ(shadeMaps);
+                }).Shades.ToArray();
+                return new ColorToShadeMaps(shadeMaps);
             }
             else
             {
@@ -431,23 +424,23 @@ namespace LanlaZa.ShadeMeasurement
                     VY.HJ("Unknown color calibration kit version", null, VY.LY.Error, null);
                     return null;
                 }
-                return new IYZ(LegacyShadeMaps[calibrationVersion]);
+                return new ColorToShadeMaps(LegacyShadeMaps[calibrationVersion]);
             }
         }
 
-        public static IEnumerable<UYZ> MatchShades(LanlaZa.Maths.LinearAlgebra.Vector3f color, string shadeSystem,
-            COZ shadeMaps, List<LanlaZa.Maths.LinearAlgebra.Vector3d> referenceColors, List<double> referenceWeights,
+        public static IEnumerable<ShadeUI> MatchShades(LanlaZa.Maths.LinearAlgebra.Vector3f color, string shadeSystem,
+            ShadeCalibration shadeMaps, List<LanlaZa.Maths.LinearAlgebra.Vector3d> referenceColors, List<double> referenceWeights,
             LanlaZa.ShadeMeasurement.ShadeType shadeType = LanlaZa.ShadeMeasurement.ShadeType.ToothShade)
         {
             // A measurement flagged by VJ returns one result with confidence -2 and nothing else.
             if (color.VJ())
             {
-                yield return new UYZ("", -2, null);
+                yield return new ShadeUI("", -2, null);
                 yield break;
             }
 
             ShadeCandidate bestCandidate = null;
-            UYZ masterResult = null;
+            ShadeUI masterResult = null;
             LanlaZa.Maths.LinearAlgebra.Vector3d measuredLab = RgbToLab(color.ToVector3d());
             LanlaZa.Maths.LinearAlgebra.Vector3d measuredLch = LabToLch(measuredLab);
             if (shadeMaps.VitaClassicShades != null)
@@ -468,15 +461,15 @@ namespace LanlaZa.ShadeMeasurement
                 // another system was requested.
                 if (deviationWeights.FZ(referenceDeviation) > MaxWeightedDeviation)
                 {
-                    yield return new UYZ("", -1, null);
+                    yield return new ShadeUI("", -1, null);
                     yield break;
                 }
 
                 if (masterName != null)
                 {
-                    masterResult = new UYZ(masterName, 1, Vita3DMasterSystemName);
+                    masterResult = new ShadeUI(masterName, 1, Vita3DMasterSystemName);
                     masterResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
-                    masterResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.MasterShades.First(delegate(ZYZ shade)
+                    masterResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.MasterShades.First(delegate(MasterShade shade)
                     {
                         return shade.Name.Equals(masterName);
                     }).LabValue);
@@ -488,7 +481,7 @@ namespace LanlaZa.ShadeMeasurement
                     float confidence = masterResult.Value;
                     if (!confidence.Equals(0f))
                     {
-                        masterResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.MasterShades.First(delegate(ZYZ shade)
+                        masterResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.MasterShades.First(delegate(MasterShade shade)
                         {
                             return shade.Name.Equals(masterResult.ShadeTab);
                         }).LabValue);
@@ -499,12 +492,12 @@ namespace LanlaZa.ShadeMeasurement
             // shadeSystem was asked for; IvoclarVivadentIPS must not be null here.
             if (shadeType == LanlaZa.ShadeMeasurement.ShadeType.StumpShade)
             {
-                UYZ stumpResult = RankShades(color.ToVector3d(), shadeMaps.IvoclarVivadentIPS).First().ToResult(IvoclarVivadentIpsSystemName);
+                ShadeUI stumpResult = RankShades(color.ToVector3d(), shadeMaps.IvoclarVivadentIPS).First().ToResult(IvoclarVivadentIpsSystemName);
                 stumpResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
                 float confidence = stumpResult.Value;
                 if (!confidence.Equals(0f))
                 {
-                    stumpResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.IvoclarVivadentIPS.First(delegate(JYZ shade)
+                    stumpResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.IvoclarVivadentIPS.First(delegate(ShadeCalibrationSample shade)
                     {
                         return shade.Name.Equals(stumpResult.ShadeTab);
                     }).LabValue);
@@ -525,12 +518,12 @@ namespace LanlaZa.ShadeMeasurement
                 case IvoclarVivadentChromascopSystemName:
                     if (shadeMaps.IvoclarVivadentChromascop != null)
                     {
-                        UYZ chromascopResult = RankShades(color.ToVector3d(), shadeMaps.IvoclarVivadentChromascop).First().ToResult(IvoclarVivadentChromascopSystemName);
+                        ShadeUI chromascopResult = RankShades(color.ToVector3d(), shadeMaps.IvoclarVivadentChromascop).First().ToResult(IvoclarVivadentChromascopSystemName);
                         chromascopResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
                         float confidence = chromascopResult.Value;
                         if (!confidence.Equals(0f))
                         {
-                            chromascopResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.IvoclarVivadentChromascop.First(delegate(JYZ shade)
+                            chromascopResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.IvoclarVivadentChromascop.First(delegate(ShadeCalibrationSample shade)
                             {
                                 return shade.Name.Equals(chromascopResult.ShadeTab);
                             }).LabValue);
@@ -542,12 +535,12 @@ namespace LanlaZa.ShadeMeasurement
                 case IvoclarVivadentAtoDSystemName:
                     if (shadeMaps.IvoclarVivadentAtoD != null)
                     {
-                        UYZ atoDResult = RankShades(color.ToVector3d(), shadeMaps.IvoclarVivadentAtoD).First().ToResult(IvoclarVivadentAtoDSystemName);
+                        ShadeUI atoDResult = RankShades(color.ToVector3d(), shadeMaps.IvoclarVivadentAtoD).First().ToResult(IvoclarVivadentAtoDSystemName);
                         atoDResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
                         float confidence = atoDResult.Value;
                         if (!confidence.Equals(0f))
                         {
-                            atoDResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.IvoclarVivadentAtoD.First(delegate(JYZ shade)
+                            atoDResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.IvoclarVivadentAtoD.First(delegate(ShadeCalibrationSample shade)
                             {
                                 return shade.Name.Equals(atoDResult.ShadeTab);
                             }).LabValue);
@@ -558,7 +551,7 @@ namespace LanlaZa.ShadeMeasurement
                     yield break;
             }
 
-            UYZ classicResult = null;
+            ShadeUI classicResult = null;
             if (bestCandidate != null)
             {
                 classicResult = bestCandidate.ToResult(VitaClassicalSystemName);
@@ -566,7 +559,7 @@ namespace LanlaZa.ShadeMeasurement
                 float confidence = classicResult.Value;
                 if (!confidence.Equals(0f))
                 {
-                    classicResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.VitaClassicShades.First(delegate(JYZ shade)
+                    classicResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.VitaClassicShades.First(delegate(ShadeCalibrationSample shade)
                     {
                         return shade.Name.Equals(classicResult.ShadeTab);
                     }).LabValue);
@@ -602,10 +595,10 @@ namespace LanlaZa.ShadeMeasurement
             {
                 return LegacyShadeMaps.Keys.Max();
             }
-            return ColorToShadeMaps.Value.Keys.Where(delegate(VHZ key)
+            return ColorToShadeMaps.Value.Keys.Where(delegate(ShadeMapKey key)
             {
                 return key.ScannerType == scannerType;
-            }).Max(delegate(VHZ key)
+            }).Max(delegate(ShadeMapKey key)
             {
                 return key.ColorCalibrationVersion;
             });
@@ -621,24 +614,24 @@ namespace LanlaZa.ShadeMeasurement
             }
             if ((scannerType > 0) && (algorithmVersion > 1))
             {
-                return ColorToShadeMaps.Value.ContainsKey(new VHZ(scannerType, calibrationVersion, algorithmVersion));
+                return ColorToShadeMaps.Value.ContainsKey(new ShadeMapKey(scannerType, calibrationVersion, algorithmVersion));
             }
             return LegacyShadeMaps.ContainsKey(calibrationVersion);
         }
 
         internal sealed class ShadeCandidate
         {
-            private JYZ shade;
+            private ShadeCalibrationSample shade;
 
             private LanlaZa.Maths.LinearAlgebra.Vector3d labDifference;
 
-            internal ShadeCandidate(JYZ shade, LanlaZa.Maths.LinearAlgebra.Vector3d labDifference)
+            internal ShadeCandidate(ShadeCalibrationSample shade, LanlaZa.Maths.LinearAlgebra.Vector3d labDifference)
             {
                 Shade = shade;
                 LabDifference = labDifference;
             }
 
-            internal JYZ Shade
+            internal ShadeCalibrationSample Shade
             {
                 get
                 {
@@ -670,18 +663,18 @@ namespace LanlaZa.ShadeMeasurement
                 }
             }
 
-            internal UYZ ToResult(string shadeSystem)
+            internal ShadeUI ToResult(string shadeSystem)
             {
                 // Callers test for confidence 0 before looking up the shade's Lab value, because
                 // the empty name would make First throw.
                 if (Distance > 10)
                 {
-                    return new UYZ("", 0, null);
+                    return new ShadeUI("", 0, null);
                 }
                 // Confidence is 1 up to distance 5 and falls linearly to 0 at distance 10, e.g.
                 // distance 7.5 gives 0.5. Above 10 the result has an empty name and confidence 0.
                 double confidence = Distance < 5 ? 1 : 1 - (Distance - 5) / 5;
-                return new UYZ(string.Format("{0}", Shade.Name), (float)confidence, shadeSystem);
+                return new ShadeUI(string.Format("{0}", Shade.Name), (float)confidence, shadeSystem);
             }
 
             public override string ToString()
@@ -714,9 +707,9 @@ namespace LanlaZa.ShadeMeasurement
             return deviation;
         }
 
-        private static string Get3DMasterShadeName(ShadeCandidate candidate, LanlaZa.Maths.LinearAlgebra.Vector3d lch, COZ shadeMaps)
+        private static string Get3DMasterShadeName(ShadeCandidate candidate, LanlaZa.Maths.LinearAlgebra.Vector3d lch, ShadeCalibration shadeMaps)
         {
-            ZYZ[] masterShades = shadeMaps.MasterShades;
+            MasterShade[] masterShades = shadeMaps.MasterShades;
 
             // A nearest master tab more than 10 units away in Lab is treated as no match, the same
             // cutoff ToResult uses.
@@ -725,8 +718,8 @@ namespace LanlaZa.ShadeMeasurement
                 return null;
             }
             // The candidate's letter is only a starting guess; the steps below may replace it. The
-            // cast assumes MasterShades holds ZYZ entries.
-            string letter = ((ZYZ)candidate.Shade).Letter.ToString();
+            // cast assumes MasterShades holds MasterShade entries.
+            string letter = ((MasterShade)candidate.Shade).Letter.ToString();
             // Maps the measured lightness onto the 3D-Master lightness group scale, then rounds it
             // to a whole group; the result must be a whole or half step or EnsureHalfStep throws
             // ArgumentException. Adding zero turns a minus zero from rounding into zero, which the
@@ -749,8 +742,8 @@ namespace LanlaZa.ShadeMeasurement
                     letter = "M";
                 }
             }
-            // Uses the chroma fit stored for the rounded lightness group; TJ holds keys 0 to 5 in
-            // half steps, so a whole lightness from the range check always finds an entry.
+            // Uses the chroma fit stored for the rounded lightness group; ChromaLinefits holds keys
+            // 0 to 5 in half steps, so a whole lightness from the range check always finds an entry.
             double chroma = shadeMaps.ChromaLinefits[lightness].GetX(lch.Y);
             // Groups 0, 1 and 5 have only whole chroma steps in the table, so chroma is rounded to
             // a whole number there and to the nearest half step elsewhere, e.g. 2.3 becomes 2.5
@@ -792,9 +785,9 @@ namespace LanlaZa.ShadeMeasurement
                 // First throws if either name is missing from MasterShades.
                 string leftName = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.#}L{2:0.#}", lightness, letter, chroma);
                 string rightName = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.#}R{2:0.#}", lightness, letter, chroma);
-                ZYZ leftShade = masterShades.First(delegate(ZYZ shade)
+                MasterShade leftShade = masterShades.First(delegate(MasterShade shade)
                 { return shade.Name.Equals(leftName); });
-                ZYZ rightShade = masterShades.First(delegate(ZYZ shade)
+                MasterShade rightShade = masterShades.First(delegate(MasterShade shade)
                 { return shade.Name.Equals(rightName); });
                 // Compares only the hue angle (LCh Z, in degrees); on a tie the L tab wins.
                 if (Math.Abs(lch.Z - LabToLch(leftShade.LabValue).Z) <= Math.Abs(lch.Z - LabToLch(rightShade.LabValue).Z))
@@ -847,9 +840,9 @@ namespace LanlaZa.ShadeMeasurement
         /// Sorts all tabs by Lab distance to the color; callers take First, which throws if the
         /// array is empty.
         /// </summary>
-        private static IOrderedEnumerable<ShadeCandidate> RankShades(LanlaZa.Maths.LinearAlgebra.Vector3d rgb, IEnumerable<JYZ> shades)
+        private static IOrderedEnumerable<ShadeCandidate> RankShades(LanlaZa.Maths.LinearAlgebra.Vector3d rgb, IEnumerable<ShadeCalibrationSample> shades)
         {
-            return shades.Select(delegate(JYZ shade)
+            return shades.Select(delegate(ShadeCalibrationSample shade)
             { return shade.GetShadeFromMasurement(rgb); }).OrderBy(delegate(ShadeCandidate candidate)
             {
                 return candidate.Distance;

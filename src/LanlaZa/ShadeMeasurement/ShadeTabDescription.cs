@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
-using JYZ = LanlaZa.ShadeMeasurement.ShadeCalibrationSample;
 
 namespace LanlaZa.ShadeMeasurement
 {
@@ -38,11 +37,11 @@ namespace LanlaZa.ShadeMeasurement
         {
             // This replaces the Shades list rather than merging into it. A missing element or
             // attribute makes this line throw.
-            Shades = (from shadeElem in element.Element(TabSystem.ToString()).Elements("ShadeDescription") select new JYZ(shadeElem.Element("ShadeName").Value, new Vector3d(Convert.ToDouble(shadeElem.Element("LabValue").Attribute("X").Value, CultureInfo.InvariantCulture), Convert.ToDouble(shadeElem.Element("LabValue").Attribute("Y").Value, CultureInfo.InvariantCulture), Convert.ToDouble(shadeElem.Element("LabValue").Attribute("Z").Value, CultureInfo.InvariantCulture)))).ToList<JYZ>();
+            Shades = (from shadeElem in element.Element(TabSystem.ToString()).Elements("ShadeDescription") select new ShadeCalibrationSample(shadeElem.Element("ShadeName").Value, new Vector3d(Convert.ToDouble(shadeElem.Element("LabValue").Attribute("X").Value, CultureInfo.InvariantCulture), Convert.ToDouble(shadeElem.Element("LabValue").Attribute("Y").Value, CultureInfo.InvariantCulture), Convert.ToDouble(shadeElem.Element("LabValue").Attribute("Z").Value, CultureInfo.InvariantCulture)))).ToList<ShadeCalibrationSample>();
         }
 
         public abstract LanlaZa.ShadeMeasurement.ShadeTabSystem TabSystem { [DebuggerNonUserCode, DebuggerStepThrough] get; }
 
-        public abstract List<JYZ> Shades { [DebuggerStepThrough, DebuggerNonUserCode] get; [DebuggerStepThrough, DebuggerNonUserCode] set; }
+        public abstract List<ShadeCalibrationSample> Shades { [DebuggerStepThrough, DebuggerNonUserCode] get; [DebuggerStepThrough, DebuggerNonUserCode] set; }
     }
 }

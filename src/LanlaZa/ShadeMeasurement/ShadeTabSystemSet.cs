@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PYZ = LanlaZa.ShadeMeasurement.ShadeTabDescription;
 
 namespace LanlaZa.ShadeMeasurement
 {
@@ -9,11 +8,11 @@ namespace LanlaZa.ShadeMeasurement
     /// </summary>
     public class ShadeTabSystemSet
     {
-        List<PYZ> _shadeTabSystems;
+        List<ShadeTabDescription> _shadeTabSystems;
 
         public ShadeTabSystemSet()
         {
-            ShadeTabSystems = new List<PYZ>();
+            ShadeTabSystems = new List<ShadeTabDescription>();
 
             // Adding an enum value without a case here makes every construction throw, which
             // includes every table load.
@@ -43,7 +42,7 @@ namespace LanlaZa.ShadeMeasurement
             }
         }
 
-        public List<PYZ> ShadeTabSystems
+        public List<ShadeTabDescription> ShadeTabSystems
         {
             get { return _shadeTabSystems; }
             set { _shadeTabSystems = value; }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Diagnostics;
-using JYZ = LanlaZa.ShadeMeasurement.ShadeCalibrationSample;
 
 namespace LanlaZa.ShadeMeasurement
 {
@@ -9,17 +8,17 @@ namespace LanlaZa.ShadeMeasurement
     /// </summary>
     public sealed class VitaClassicalShadeTabDescription : ShadeTabDescription
     {
-        private List<JYZ> shades;
+        private List<ShadeCalibrationSample> shades;
 
         [DebuggerNonUserCode, DebuggerStepThrough]
         public VitaClassicalShadeTabDescription()
         {
             // The list is initialised here so that ToXml works on a new instance before FromXml
             // has filled it.
-            Shades = new List<JYZ>();
+            Shades = new List<ShadeCalibrationSample>();
         }
 
-        public override List<JYZ> Shades { [DebuggerNonUserCode, DebuggerStepThrough] get { return shades; } [DebuggerStepThrough, DebuggerNonUserCode] set { shades = value; } }
+        public override List<ShadeCalibrationSample> Shades { [DebuggerNonUserCode, DebuggerStepThrough] get { return shades; } [DebuggerStepThrough, DebuggerNonUserCode] set { shades = value; } }
 
         public override LanlaZa.ShadeMeasurement.ShadeTabSystem TabSystem
         {
