@@ -60,7 +60,7 @@ namespace LanlaZa.ShadeMeasurement
 
             // Replaces the whole dictionary, so tables loaded earlier are dropped rather than
             // merged.
-            DelTop(xDocument);
+            LoadDocument(xDocument);
         }
 
         public void LoadFromResource()
@@ -71,7 +71,7 @@ namespace LanlaZa.ShadeMeasurement
             {
                 XDocument xDocument = ProtectedXmlFile.Load(stream, FileKey);
 
-                DelTop(xDocument);
+                LoadDocument(xDocument);
             }
         }
 
@@ -84,7 +84,7 @@ namespace LanlaZa.ShadeMeasurement
         /// Two elements with the same three key attributes make ToDictionary throw, and the current
         /// dictionary then stays as it was.
         /// </summary>
-        private void DelTop(XDocument document)
+        private void LoadDocument(XDocument document)
         {
             ColorToShadeMapsDictionary =
             (from e in document.Root.Elements(ColorToShadeMapsString)

@@ -49,13 +49,11 @@ namespace LanlaZa.ShadeMeasurement
         /// Field order here must match ReadFromFile step for step: random int, version, then flag
         /// and data for Vita, Master, IPS, AtoD, Chromascop.
         /// </summary>
-        public void WriteToFile(BinaryWriter w)
+        public void WriteToFile(BinaryWriter writer)
         {
-            var writer = w;
-
-            var guid = new System.Random();
+            var random = new System.Random();
             // A random int fills the first slot; the reader reads and skips it.
-            writer.Write(guid.Next(int.MinValue, int.MaxValue));
+            writer.Write(random.Next(int.MinValue, int.MaxValue));
 
             writer.Write(Version);
            
@@ -129,7 +127,7 @@ namespace LanlaZa.ShadeMeasurement
         {
             
             // First int is the random value written first; it is read only to move past it.
-            var guid = reader.ReadInt32();
+            reader.ReadInt32();
 
             var ver = reader.ReadInt32();
 

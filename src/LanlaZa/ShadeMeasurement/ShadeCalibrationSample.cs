@@ -7,7 +7,7 @@ namespace LanlaZa.ShadeMeasurement
 {
     /// <summary>
     /// Base calibration class that has lab value an name of calibration.
-    /// Methods to create a masured shade based on XYZ meassured values.
+    /// Methods to create a masured shade based on RGB meassured values.
     /// </summary>
     public class ShadeCalibrationSample
     {
@@ -22,14 +22,14 @@ namespace LanlaZa.ShadeMeasurement
         }
 
         /// <summary>
-        /// Method to convert from XYZ meassured value to a Shade.
+        /// Method to convert from a 0 to 255 RGB meassured value to a Shade.
         /// </summary>
-        /// <param name="xyz"></param>
+        /// <param name="rgb"></param>
         /// <returns></returns>
-        internal ShadeMatcher.ShadeCandidate GetShadeFromMasurement(Vector3d xyz)
+        internal ShadeMatcher.ShadeCandidate GetShadeFromMasurement(Vector3d rgb)
         {
             // The measured colour goes to Lab, relative to this sample's own Lab value.
-            Vector3d lab = ShadeMatcher.RgbToLab(xyz) - LabValue;
+            Vector3d lab = ShadeMatcher.RgbToLab(rgb) - LabValue;
            
             ShadeMatcher.ShadeCandidate ret = new ShadeMatcher.ShadeCandidate(this, lab);
           

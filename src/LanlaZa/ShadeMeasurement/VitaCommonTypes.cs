@@ -21,14 +21,14 @@ namespace LanlaZa.ShadeMeasurement {
 		public Vector3d DLAdjustedColorRGBVector3d;
 
 		/// <inheritdoc />
-		public ShadeUI(string shadeTab, float value, string widgetName = null)
+		public ShadeUI(string shadeTab, float value, string shadeCode = null)
 		{
 			ShadeTab = shadeTab;
 			Value = value;
-			ShadeCode = widgetName;
+			ShadeCode = shadeCode;
 		}
 
-		private bool EqualMonitor(ShadeUI other)
+		private bool Equals(ShadeUI other)
 		{
 			return string.Equals(ShadeTab, other.ShadeTab) && Value.Equals(other.Value);
 		}
@@ -39,7 +39,7 @@ namespace LanlaZa.ShadeMeasurement {
 			if (ReferenceEquals(null, obj)) return false;
 			if (ReferenceEquals(this, obj)) return true;
 			if (obj.GetType() != this.GetType()) return false;
-			return EqualMonitor((ShadeUI)obj);
+			return Equals((ShadeUI)obj);
 		}
 
 		/// <inheritdoc />
