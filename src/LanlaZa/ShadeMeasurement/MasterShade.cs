@@ -48,7 +48,7 @@ namespace LanlaZa.ShadeMeasurement
         {
             base.ReadFromFile(reader);
 
-            Letter = (MasterLetter)Enum.Parse(typeof(MasterLetter), reader.ReadString().ToString(CultureInfo.InvariantCulture));
+            Letter = (MasterLetter)Enum.Parse(typeof(MasterLetter), reader.ReadString());
         }
 
         #endregion

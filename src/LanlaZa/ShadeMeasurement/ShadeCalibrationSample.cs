@@ -31,9 +31,7 @@ namespace LanlaZa.ShadeMeasurement
             // The measured colour goes to Lab, relative to this sample's own Lab value.
             Vector3d lab = ShadeMatcher.RgbToLab(rgb) - LabValue;
            
-            ShadeMatcher.ShadeCandidate ret = new ShadeMatcher.ShadeCandidate(this, lab);
-          
-            return ret;
+            return new ShadeMatcher.ShadeCandidate(this, lab);
         }
 
         #region image analyze properties

@@ -318,10 +318,7 @@ namespace LanlaZa.ShadeMeasurement
         /// confidence -1.
         /// </summary>
         private const double MaxWeightedDeviation = 15;
-        public static readonly double UpperThreshold = 30 + 80 - 30;
-        /// <summary>
-        /// Evaluates to 80.
-        /// </summary>
+        public static readonly double UpperThreshold = 80;
         public static LanlaZa.Maths.LinearAlgebra.Vector3d ToDisplayRgb(LanlaZa.Maths.LinearAlgebra.Vector3d rgb)
         {
             // Round-trips through Lab, which turns the 0 to 255 linear input into gamma encoded
@@ -348,7 +345,7 @@ namespace LanlaZa.ShadeMeasurement
                 ShadeCalibrationSample shade = null;
                 if (shadeMaps.MasterShades != null)
                 {
-                    shade = ((IEnumerable<ShadeCalibrationSample>)shadeMaps.MasterShades).FirstOrDefault(delegate(ShadeCalibrationSample candidate)
+                    shade = shadeMaps.MasterShades.FirstOrDefault(delegate(MasterShade candidate)
                     {
                         return candidate.Name.Equals(shadeName);
                     });
@@ -456,10 +453,9 @@ namespace LanlaZa.ShadeMeasurement
                 // The reference check runs only when master shades exist, so a map without them
                 // never rejects on deviation.
                 LanlaZa.Maths.LinearAlgebra.Vector3d referenceDeviation = ComputeWeightedDeviation(measuredLch, referenceColors, referenceWeights);
-                LanlaZa.Maths.LinearAlgebra.Vector3d deviationWeights = DeviationWeights;
                 // A rejected measurement produces only the -1 result, even when a stump shade or
                 // another system was requested.
-                if (deviationWeights.FZ(referenceDeviation) > MaxWeightedDeviation)
+                if (DeviationWeights.FZ(referenceDeviation) > MaxWeightedDeviation)
                 {
                     yield return new ShadeUI("", -1, null);
                     yield break;
@@ -478,8 +474,7 @@ namespace LanlaZa.ShadeMeasurement
                 {
                     masterResult = bestMasterCandidate.ToResult(Vita3DMasterSystemName);
                     masterResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
-                    float confidence = masterResult.Value;
-                    if (!confidence.Equals(0f))
+                    if (masterResult.Value != 0f)
                     {
                         masterResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.MasterShades.First(delegate(MasterShade shade)
                         {
@@ -494,8 +489,7 @@ namespace LanlaZa.ShadeMeasurement
             {
                 ShadeUI stumpResult = RankShades(color.ToVector3d(), shadeMaps.IvoclarVivadentIPS).First().ToResult(IvoclarVivadentIpsSystemName);
                 stumpResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
-                float confidence = stumpResult.Value;
-                if (!confidence.Equals(0f))
+                if (stumpResult.Value != 0f)
                 {
                     stumpResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.IvoclarVivadentIPS.First(delegate(ShadeCalibrationSample shade)
                     {
@@ -520,8 +514,7 @@ namespace LanlaZa.ShadeMeasurement
                     {
                         ShadeUI chromascopResult = RankShades(color.ToVector3d(), shadeMaps.IvoclarVivadentChromascop).First().ToResult(IvoclarVivadentChromascopSystemName);
                         chromascopResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
-                        float confidence = chromascopResult.Value;
-                        if (!confidence.Equals(0f))
+                        if (chromascopResult.Value != 0f)
                         {
                             chromascopResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.IvoclarVivadentChromascop.First(delegate(ShadeCalibrationSample shade)
                             {
@@ -537,8 +530,7 @@ namespace LanlaZa.ShadeMeasurement
                     {
                         ShadeUI atoDResult = RankShades(color.ToVector3d(), shadeMaps.IvoclarVivadentAtoD).First().ToResult(IvoclarVivadentAtoDSystemName);
                         atoDResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
-                        float confidence = atoDResult.Value;
-                        if (!confidence.Equals(0f))
+                        if (atoDResult.Value != 0f)
                         {
                             atoDResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.IvoclarVivadentAtoD.First(delegate(ShadeCalibrationSample shade)
                             {
@@ -556,8 +548,7 @@ namespace LanlaZa.ShadeMeasurement
             {
                 classicResult = bestCandidate.ToResult(VitaClassicalSystemName);
                 classicResult.DLAdjustedColorRGBVector3d = LabToRgb(measuredLab);
-                float confidence = classicResult.Value;
-                if (!confidence.Equals(0f))
+                if (classicResult.Value != 0f)
                 {
                     classicResult.MasterDLADjustedColorRGBVector3d = LabToRgb(shadeMaps.VitaClassicShades.First(delegate(ShadeCalibrationSample shade)
                     {
@@ -904,8 +895,7 @@ namespace LanlaZa.ShadeMeasurement
             double y = whitePoint.Y * labExpand(fy);
             double z = whitePoint.Z * labExpand(fz);
             // Inverts the same matrix used in RgbToLab so the two conversions round-trip.
-            LanlaZa.Maths.LinearAlgebra.Vector3d linearRgb = rgbToXyz.JZ().PZ(new LanlaZa.Maths.LinearAlgebra.Vector3d(x, y, z));
-            return new LanlaZa.Maths.LinearAlgebra.Vector3d(linearRgb.X, linearRgb.Y, linearRgb.Z);
+            return rgbToXyz.JZ().PZ(new LanlaZa.Maths.LinearAlgebra.Vector3d(x, y, z));
         }
 
         /// <summary>
