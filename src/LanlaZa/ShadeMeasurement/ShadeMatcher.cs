@@ -23,7 +23,7 @@ namespace LanlaZa.ShadeMeasurement
         /// Built on first use, because building the maps from the ColorToShadeMapsTable resource
         /// may be costly; Lazy makes the build thread-safe and runs it once.
         /// </summary>
-        private static Lazy<Dictionary<ShadeMapKey, ShadeTabSystemSet>> ColorToShadeMaps = new Lazy<Dictionary<ShadeMapKey, ShadeTabSystemSet>>(delegate()
+        private static Lazy<Dictionary<ShadeMapKey, ShadeTabSystemSet>> GeneratedShadeMaps = new Lazy<Dictionary<ShadeMapKey, ShadeTabSystemSet>>(delegate()
         {
             ColorToShadeMapsTable builder = new ColorToShadeMapsTable();
             builder.LoadFromResource();
@@ -377,7 +377,7 @@ namespace LanlaZa.ShadeMeasurement
             }
             if ((scannerType > 0) && (algorithmVersion > 1))
             {
-                if (!ColorToShadeMaps.Value.ContainsKey(new ShadeMapKey(scannerType, calibrationVersion, algorithmVersion)))
+                if (!GeneratedShadeMaps.Value.ContainsKey(new ShadeMapKey(scannerType, calibrationVersion, algorithmVersion)))
                 {
                     VY.HJ("Unknown color calibration kit version, or scannerType, or modelColoringAlgoritmVersion", null, VY.LY.Error, null);
                     return null;
@@ -385,7 +385,7 @@ namespace LanlaZa.ShadeMeasurement
                 // Each required shade system must be present in the generated map, or the lookup
                 // gives null and Shades throws NullReferenceException.
                 ShadeCalibration shadeMaps = new ShadeCalibration();
-                List<ShadeTabDescription> shadeTabSystems = ColorToShadeMaps.Value[new ShadeMapKey(scannerType, calibrationVersion, algorithmVersion)].ShadeTabSystems;
+                List<ShadeTabDescription> shadeTabSystems = GeneratedShadeMaps.Value[new ShadeMapKey(scannerType, calibrationVersion, algorithmVersion)].ShadeTabSystems;
                 shadeMaps.VitaClassicShades = shadeTabSystems.FirstOrDefault(delegate(ShadeTabDescription system)
                 {
                     return system.TabSystem == LanlaZa.ShadeMeasurement.ShadeTabSystem.VitaClassical;
@@ -586,7 +586,7 @@ namespace LanlaZa.ShadeMeasurement
             {
                 return LegacyShadeMaps.Keys.Max();
             }
-            return ColorToShadeMaps.Value.Keys.Where(delegate(ShadeMapKey key)
+            return GeneratedShadeMaps.Value.Keys.Where(delegate(ShadeMapKey key)
             {
                 return key.ScannerType == scannerType;
             }).Max(delegate(ShadeMapKey key)
@@ -605,7 +605,7 @@ namespace LanlaZa.ShadeMeasurement
             }
             if ((scannerType > 0) && (algorithmVersion > 1))
             {
-                return ColorToShadeMaps.Value.ContainsKey(new ShadeMapKey(scannerType, calibrationVersion, algorithmVersion));
+                return GeneratedShadeMaps.Value.ContainsKey(new ShadeMapKey(scannerType, calibrationVersion, algorithmVersion));
             }
             return LegacyShadeMaps.ContainsKey(calibrationVersion);
         }
